@@ -47,6 +47,7 @@ namespace ServiceControlManager
             catch (Exception ex)
             {
                 _logger.Error(ex, "Error in StartAsync().");
+                throw;
             }
 
             return base.StartAsync(cancellationToken);

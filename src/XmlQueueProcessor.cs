@@ -24,9 +24,14 @@ namespace ServiceControlManager
                 {
                     if (row.Attribute("Status")?.Value == "0")
                     {
+                        if (!int.TryParse(row.Attribute("Id")?.Value, out int id))
+                        {
+                            _logger.Warning("Skipping row with invalid Id={Id}.", row.Attribute("Id")?.Value);
+                            continue;
+                        }
                         pending.Add(new ServiceRequest
                         {
-                            Id = int.Parse(row.Attribute("Id")?.Value ?? "0"),
+                            Id = id,
                             ServiceName = row.Attribute("ServiceName")?.Value ?? "",
                             Action = row.Attribute("Action")?.Value ?? ""
                         });

@@ -89,6 +89,7 @@ namespace ServiceControlManager.Tests
         public void GetPendingRequestsMarksEachReturnedRowInProcess()
         {
             string file = WriteQueue(
+                "<Row ServiceName=\"A\" Action=\"start\" Status=\"0\" />",
                 "<Row Id=\"1\" ServiceName=\"A\" Action=\"start\" Status=\"0\" />",
                 "<Row Id=\"2\" ServiceName=\"B\" Action=\"stop\" Status=\"3\" />");
 
@@ -96,8 +97,7 @@ namespace ServiceControlManager.Tests
 
             Assert.Equal(1, Assert.Single(pending).Id);
             var doc = XDocument.Load(file);
-            Assert.Equal("1", Row(doc, 1).Attribute("Status")!.Value);
-            Assert.Equal("3", Row(doc, 2).Attribute("Status")!.Value);
+            Assert.Equal(new[] { "0", "1", "3" }, doc.Root!.Elements("Row").Select(r => r.Attribute("Status")!.Value));
         }
 
         [Fact]
