@@ -38,7 +38,7 @@ namespace ServiceControlManager
 
                 _timer = new System.Timers.Timer();
                 _timer.Interval = intervalMs;
-                _timer.Elapsed += new System.Timers.ElapsedEventHandler(Timer_Elapsed);
+                _timer.Elapsed += Timer_Elapsed;
                 _timer.Enabled = true;
                 _timer.Start();
 
